@@ -1,0 +1,37 @@
+using System;
+
+namespace X3000_Update
+{
+    /// <summary>
+    /// Successful is the zero member, so a default or uninitialized result reads as success rather
+    /// than as an error.
+    /// </summary>
+    public enum X3000UpdateResult
+    {
+        Successful,
+        ErrorLevel1,
+        ErrorLevel2
+    }
+
+    public enum UpdateStatusLine
+    {
+        Line1,
+        Line2,
+        Line3
+    }
+
+    public class UpdateMessageChangedEventArgs : EventArgs
+    {
+        public UpdateStatusLine StatusLine { get; set; }
+        public string NewMessage { get; set; }
+    }
+
+    public class ProgressBarChangedEventArgs : EventArgs
+    {
+        public bool IsIndeterminate { get; set; }
+        /// <summary>
+        /// The bar may ignore NewValue while IsIndeterminate is true.
+        /// </summary>
+        public int NewValue { get; set; }
+    }
+}
