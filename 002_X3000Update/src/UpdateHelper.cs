@@ -3,14 +3,16 @@ using System;
 namespace X3000_Update
 {
     /// <summary>
-    /// Successful is the zero member, so a default or uninitialized result reads as success rather
+    /// UpdateSuccessful is the zero member, so a default or uninitialized result reads as success rather
     /// than as an error.
     /// </summary>
     public enum X3000UpdateResult
     {
-        Successful,
+        UpdateSuccessful,
         ErrorLevel1,
-        ErrorLevel2
+        ErrorLevel2,
+        NoUpdateNeeded,
+        FatalError
     }
 
     public enum UpdateStatusLine
