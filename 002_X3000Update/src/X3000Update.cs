@@ -11,7 +11,7 @@ namespace X3000_Update
 {
     /// <summary>
     /// Updates every installation of the settings whose version differs from NewVersionLong with the
-    /// update package; logs into MELZERX3000_Update.log in the current directory.
+    /// update package; logs into the file in the current directory that Update_EXE attaches after a fatal error.
     /// </summary>
     public class X3000Update
     {
