@@ -18,11 +18,9 @@ namespace X3000_Update
         public event EventHandler<UpdateMessageChangedEventArgs> UpdateMessageChanged;
         public event EventHandler<ProgressBarChangedEventArgs> ProgressBarChanged;
 
-        private Logger logger;
-
         public async Task<X3000UpdateResult> Start(X3000UpdateSettings settings)
         {
-            logger = new Logger(Path.Combine(Directory.GetCurrentDirectory(), "MELZERX3000_Update.log"), settings.IsLogLevelDebug ? Logger.LogLevel.Debug : Logger.LogLevel.Info);
+            Logger logger = new Logger(Path.Combine(Directory.GetCurrentDirectory(), "MELZERX3000_Update.log"), settings.IsLogLevelDebug ? Logger.LogLevel.Debug : Logger.LogLevel.Info);
             logger.Info("Update auf Version {0} wird gestartet", settings.NewVersionLong);
             try
             {
