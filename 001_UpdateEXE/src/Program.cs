@@ -143,15 +143,15 @@ namespace Update_EXE
 						{
 							kassaProperties.CurrentVersionLong = "---------";
 						}
-						if (settingsList.Any((ControlCenterSettings d) => d.ModulItems.Any((ModulModel m) => m.ModulTyp == ModulModel.Type.OMMax)))
+						if (kasse.ModulItems.Any((ModulModel m) => m.ModulTyp == ModulModel.Type.OMMax))
 						{
 							kassaProperties.HasOMMax = true;
 						}
-						if (settingsList.Any((ControlCenterSettings d) => d.ModulItems.Any((ModulModel m) => m.ModulTyp == ModulModel.Type.OMSolEmulation)))
+						if (kasse.ModulItems.Any((ModulModel m) => m.ModulTyp == ModulModel.Type.OMSolEmulation))
 						{
 							kassaProperties.HasOMSolEmulation = true;
 						}
-						if (settingsList.Any((ControlCenterSettings d) => d.ModulItems.Any((ModulModel m) => m.ModulTyp == ModulModel.Type.MobileKasse)))
+						if (kasse.ModulItems.Any((ModulModel m) => m.ModulTyp == ModulModel.Type.MobileKasse))
 						{
 							kassaProperties.HasMobileKasse = true;
 						}
