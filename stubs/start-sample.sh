@@ -5,7 +5,7 @@ set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 cc=/tmp/ControlCenter
 rm -rf "$cc" && cp -r "$root/stubs/sample" "$cc" && mkdir "$cc/www"
-dotnet build "$root/001_UpdateEXE/Update_EXE.csproj" -nologo -v q -o "$cc/Update"
+dotnet build "$root/Update_EXE/Update_EXE.csproj" -nologo -v q -o "$cc/Update"
 (cd "$cc/package" && python3 -m zipfile -c ../www/5.1.0.zip *)
 python3 -m http.server 8765 --bind 127.0.0.1 -d "$cc/www" >/dev/null 2>&1 &
 trap "kill $!" EXIT
