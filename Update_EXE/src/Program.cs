@@ -16,14 +16,12 @@ namespace Update_EXE
 {
 	internal static class Program
 	{
-		private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
 		[STAThread]
 		private static async Task Main(string[] args)
 		{
 			try
 			{
-				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13;
+				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 			}
 			catch (NotSupportedException)
 			{
@@ -50,11 +48,11 @@ namespace Update_EXE
 			string sDirControlCenter = Directory.GetParent(sDirCurrent).FullName;
 			if (args.Length == 1)
 			{
-				newVersion = args[0].ToString();
+				newVersion = args[0];
 			}
 			else if (args.Length == 2)
 			{
-				newVersion = args[0].ToString();
+				newVersion = args[0];
 				restartPC = Convert.ToBoolean(args[1]);
 			}
 			else
@@ -67,9 +65,9 @@ namespace Update_EXE
 					logger.Error("WSNR: " + wsnr);
 					return;
 				}
-				newVersion = args[0].ToString();
+				newVersion = args[0];
 				restartPC = Convert.ToBoolean(args[1]);
-				wsnr = args[2].ToString();
+				wsnr = args[2];
 			}
 			if (!ControlCenter.HasInternetConnection())
 			{
@@ -80,25 +78,19 @@ namespace Update_EXE
 			controlCenterConfiguration.Read();
 			if (controlCenterConfiguration.ErrorNumber != 0)
 			{
-				logger.Error(string.Concat(new string[]
-				{
-					"ControlCenterConfiguration",
-					wsnr,
-					".xml konnte nicht eingelesen werden | Message: ",
-					controlCenterConfiguration.ErrorMessage
-				}));
+				logger.Error("ControlCenterConfiguration" + wsnr + ".xml konnte nicht eingelesen werden | Message: " + controlCenterConfiguration.ErrorMessage);
 				logger.Error("Update wurde abgebrochen");
 			}
 			else
 			{
 				List<ControlCenterSettings> settingsList = new List<ControlCenterSettings>();
-				foreach (string kassaDir in Directory.GetFiles(sDirControlCenter, "ControlCenterSettings" + wsnr + "*.xml"))
+				foreach (string settingsFile in Directory.GetFiles(sDirControlCenter, "ControlCenterSettings" + wsnr + "*.xml"))
 				{
-					ControlCenterSettings settings = new ControlCenterSettings(kassaDir);
+					ControlCenterSettings settings = new ControlCenterSettings(settingsFile);
 					settings.Read();
 					if (settings.ErrorNumber != 0)
 					{
-						logger.Error(kassaDir + " konnte nicht eingelesen werden | Message: " + settings.ErrorMessage);
+						logger.Error(settingsFile + " konnte nicht eingelesen werden | Message: " + settings.ErrorMessage);
 					}
 					else
 					{
@@ -158,7 +150,7 @@ namespace Update_EXE
 						List<ClientSettings> clients = new List<ClientSettings>();
 						foreach (ComboBoxItem_CheckBox_Text client in kasse.MachineItems)
 						{
-							if (!(client.Name.ToLower() == Environment.MachineName.ToLower()))
+							if (client.Name.ToLower() != Environment.MachineName.ToLower())
 							{
 								clients.Add(new ClientSettings
 								{
@@ -209,28 +201,28 @@ namespace Update_EXE
 					{
 						logger.Error(e, "Fataler Fehler während des Updates");
 						logger.Error("Update wurde abgebrochen");
-						foreach (ControlCenterSettings settings2 in settingsList)
+						foreach (ControlCenterSettings settings in settingsList)
 						{
-							EmailClient emailClient2 = new EmailClient(settings2.Lizenzname);
-							emailClient2.SendUpdateFailedFatal(updateSettings.HaendlerEmail, Directory.GetCurrentDirectory() + "\\MELZERX3000_Update.log");
+							EmailClient emailClient = new EmailClient(settings.Lizenzname);
+							emailClient.SendUpdateFailedFatal(updateSettings.HaendlerEmail, Directory.GetCurrentDirectory() + "\\MELZERX3000_Update.log");
 						}
 					}
 					if (result == X3000UpdateResult.UpdateSuccessful)
 					{
-						foreach (ControlCenterSettings settings3 in settingsList)
+						foreach (ControlCenterSettings settings in settingsList)
 						{
-							if (File.Exists(settings3.Kassenverzeichnis + "\\lizenznummer.txt"))
+							if (File.Exists(settings.Kassenverzeichnis + "\\lizenznummer.txt"))
 							{
 								try
 								{
-									string licenseNr = File.ReadAllText(settings3.Kassenverzeichnis + "\\lizenznummer.txt");
-									using (clsDBIF_ControlCenter ifControlCenter = new clsDBIF_ControlCenter(settings3.Kassenverzeichnis))
+									string licenseNr = File.ReadAllText(settings.Kassenverzeichnis + "\\lizenznummer.txt");
+									using (clsDBIF_ControlCenter ifControlCenter = new clsDBIF_ControlCenter(settings.Kassenverzeichnis))
 									{
 										ifControlCenter.UpdateLizenznummer(licenseNr);
 									}
 									try
 									{
-										File.Delete(settings3.Kassenverzeichnis + "\\lizenznummer.txt");
+										File.Delete(settings.Kassenverzeichnis + "\\lizenznummer.txt");
 									}
 									catch
 									{
@@ -239,11 +231,11 @@ namespace Update_EXE
 								catch (Exception e)
 								{
 									logger.Error(e, "Die neue Lizenz konnte nicht aktiviert werden");
-									EmailClient emailClient3 = new EmailClient(settings3.Lizenzname)
+									EmailClient emailClient = new EmailClient(settings.Lizenzname)
 									{
 										Subject = "Updatelizenz konnte nicht aktiviert werden!"
 									};
-									emailClient3.Send(updateSettings.HaendlerEmail);
+									emailClient.Send(updateSettings.HaendlerEmail);
 								}
 							}
 						}
@@ -259,16 +251,16 @@ namespace Update_EXE
 							}
 							catch
 							{
-								foreach (ControlCenterSettings settings4 in settingsList)
+								foreach (ControlCenterSettings settings in settingsList)
 								{
 									try
 									{
-										File.WriteAllText(settings4.Kassenverzeichnis + "\\startall.bew", "x");
-										logger.Info(settings4.Kassenverzeichnis + "\\startall.bew wurde erstellt");
+										File.WriteAllText(settings.Kassenverzeichnis + "\\startall.bew", "x");
+										logger.Info(settings.Kassenverzeichnis + "\\startall.bew wurde erstellt");
 									}
-									catch (Exception e2)
+									catch (Exception e)
 									{
-										logger.Error(e2, settings4.Kassenverzeichnis + "\\startall.bew kontne nicht erstellt werden");
+										logger.Error(e, settings.Kassenverzeichnis + "\\startall.bew kontne nicht erstellt werden");
 									}
 								}
 							}
@@ -288,16 +280,16 @@ namespace Update_EXE
 							}
 							catch
 							{
-								foreach (ControlCenterSettings settings5 in settingsList)
+								foreach (ControlCenterSettings settings in settingsList)
 								{
 									try
 									{
-										File.WriteAllText(settings5.Kassenverzeichnis + "\\startall.bew", "x");
-										logger.Info(settings5.Kassenverzeichnis + "\\startall.bew wurde erstellt");
+										File.WriteAllText(settings.Kassenverzeichnis + "\\startall.bew", "x");
+										logger.Info(settings.Kassenverzeichnis + "\\startall.bew wurde erstellt");
 									}
-									catch (Exception e3)
+									catch (Exception e)
 									{
-										logger.Error(e3, settings5.Kassenverzeichnis + "\\startall.bew konnte nicht erstellt werden");
+										logger.Error(e, settings.Kassenverzeichnis + "\\startall.bew konnte nicht erstellt werden");
 									}
 								}
 							}
